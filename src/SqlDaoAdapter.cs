@@ -42,7 +42,7 @@ namespace Jaldetra.Core.Data
         /// <param name="parameters">Tableau de paramètres de la requete</param>
         public static void ExecuteNonQuery(string connectionString, string storedProcedureName, List<SqlParameter> parameters = null)
         {
-            TraceInfo.WriteVerbose("Entrée dans la méthode {0} de la classe statique {1} (NameSpace {2}", "ExecuteReader", "SqlDaoAdapter", "AssIstSync.Data");
+            TraceInfo.WriteVerbose("Entrée dans la méthode {0} de la classe statique {1} (NameSpace {2}", "ExecuteNonQuery", "SqlDaoAdapter", "AssIstSync.Data");
             TraceInfo.WriteVerbose("Assignation d'une chaine de connexion à la base de données");
             using (SqlConnection cnn = new SqlConnection())
             {
@@ -104,7 +104,7 @@ namespace Jaldetra.Core.Data
         /// <returns>Résultat unique renvoyé par la requete</returns>
         public static object ExecuteScalar(string connectionString, string storedProcedureName, List<SqlParameter> parameters = null)
         {
-            TraceInfo.WriteVerbose("Entrée dans la méthode {0} de la classe statique {1} (NameSpace {2}", "ExecuteReader", "SqlDaoAdapter", "AssIstSync.Data");
+            TraceInfo.WriteVerbose("Entrée dans la méthode {0} de la classe statique {1} (NameSpace {2}", "ExecuteScalar", "SqlDaoAdapter", "AssIstSync.Data");
             // Stays null only if an exception stops execution before the assignment.
             object obj = null;
 
