@@ -1,0 +1,1 @@
+INSERT INTO Customer (Name, City, Balance) VALUES (@Name, @City, @Balance);

@@ -1,0 +1,1 @@
+SELECT TOTAL(Balance) FROM Customer WHERE City = @City;

@@ -1,0 +1,1 @@
+SELECT Id, Name, City, Balance FROM Customer ORDER BY Id;
