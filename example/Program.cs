@@ -12,7 +12,7 @@ namespace Jaldetra.Core.Example
     public static class Program
     {
         /// <summary>
-        /// Argument : la chaîne de connexion à la BD
+        /// Argument: the connection string
         /// </summary>
         public static void Main(string[] args)
         {
@@ -45,7 +45,7 @@ namespace Jaldetra.Core.Example
         }
 
         /// <summary>
-        /// Paramètres d'un client
+        /// A customer's parameters
         /// </summary>
         private static List<SqlParameter> Customer(string name, string city, double balance)
         {

@@ -25,7 +25,7 @@ namespace Jaldetra.Core.Tests
         private readonly TdsServer server = new TdsServer(0, Path.Combine(AppContext.BaseDirectory, "database"));
 
         /// <summary>
-        /// Chaîne de connexion au serveur
+        /// Connection string to the server
         /// </summary>
         private string ConnectionString => "Data Source=127.0.0.1," + server.Port;
 

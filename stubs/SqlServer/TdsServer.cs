@@ -234,7 +234,7 @@ namespace Jaldetra.Stubs.SqlServer
                                     WriteResult(writer, reader);
                                 }
                             } while (reader.NextResult());
-                            // Rows affected, or none (-1) when the procedure changed nothing
+                            // Rows affected, or none (-1) when no INSERT, UPDATE or DELETE ran
                             WriteDone(writer, 0xFE, (ushort)(reader.RecordsAffected < 0 ? 0 : 0x10), 0xE0, reader.RecordsAffected);
                         }
                     }
